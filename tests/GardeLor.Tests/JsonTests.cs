@@ -37,7 +37,7 @@ namespace GardeLor.Tests
         [Fact]
         public void ReportWithoutUsersFallsBackAndChannelWithoutNumberIsMinusOne()
         {
-            // Missing waioUsers throws after the read; a channel that is no number gives -1.
+            // A channel that is no number throws after the read; the text search then gives -1.
             string json = "{\"config\": {\"waioSerialNumber\": \"WAIO0005\", \"waioBaseChannel\": \"x\"}}";
 
             Dictionary<string, int> map = JSON.getCyreviaJson(json).Result;
