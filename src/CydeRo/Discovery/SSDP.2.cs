@@ -50,8 +50,8 @@ namespace CydeRo.Discovery
         public const string DISCO_BROAD_REQUEST = "WAIO DISCOVERY\0";
         public const int DISCO_TOBROAD_MS = 2500;
         /// <summary>
-        /// This sets how many numbered names are built and how many completions the DNS wait
-        /// counts.
+        /// This sets how many numbered names are built. The DNS wait counts a completion for every
+        /// name, the bare prefix too.
         /// </summary>
         public const int MAX_DNS_LOOKUPS = 4;
         public const string DISCO_DNS_PREFIX = "cydero";
@@ -96,6 +96,8 @@ namespace CydeRo.Discovery
             // colliding with a socket an earlier call may still hold.
             if ((UdpPort = UdpPort+1)>PORT_HIGH)
                 UdpPort = PORT_LOW;
+            // Each search binds the port chosen here, even if another call moves UdpPort on first.
+            int searchPort = UdpPort;
 
             // Queue this on a thread
 
@@ -106,7 +108,7 @@ namespace CydeRo.Discovery
                 {
                     // This binds to UdpPort on all addresses. Replies to the M-SEARCH arrive on
                     // this port, not on 1900.
-                    udp = new UdpClient(UdpPort);
+                    udp = new UdpClient(searchPort);
                     // Multicast packets sent from this socket may cross up to 7 routers.
                     udp.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 7);
                     udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, DISCO_TIMEOUT_MS);
@@ -127,7 +129,7 @@ namespace CydeRo.Discovery
                 IPEndPoint endpoint =
                     new IPEndPoint(IPAddress.Any, port);
 
-                Debug.WriteLine("Listening on " + localIp + ":" + UdpPort);
+                Debug.WriteLine("Listening on " + localIp + ":" + searchPort);
 
                 // listen for responses until the timeout.
                 int start = unixTime();
@@ -182,7 +184,7 @@ namespace CydeRo.Discovery
                     catch (Exception e)
                     {
                         Debug.WriteLine("\n\nException:" + e.ToString());
-                        return;
+                        break;
                     }
                     start = unixTime();
                     Thread.Sleep(10);
@@ -223,9 +225,10 @@ namespace CydeRo.Discovery
                     udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, 1024 * 4 + 4);
                     udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, DISCO_TIMEOUT_MS);
                     udp.Client.ReceiveTimeout = DISCO_TIMEOUT_MS;
-                    // The group is joined with a multicast TTL of 4.
-                    udp.JoinMulticastGroup(ip, 4);
                     udp.Client.Bind(new IPEndPoint(IPAddress.Any, port));
+                    // The group is joined with a multicast TTL of 4, after Bind: Windows refuses a
+                    // join on an unbound socket.
+                    udp.JoinMulticastGroup(ip, 4);
                 }
                 catch (Exception e)
                 {
@@ -276,7 +279,7 @@ namespace CydeRo.Discovery
                     catch (Exception e)
                     {
                         Debug.WriteLine("\n\nException:" + e.ToString());
-                        return;
+                        break;
                     }
                     start = unixTime();
                     Thread.Sleep(10);
@@ -303,11 +306,20 @@ namespace CydeRo.Discovery
             ThreadPool.QueueUserWorkItem(delegate(object param0)
             {
                 UdpClient udp = new UdpClient();
-                udp.ExclusiveAddressUse = false;
-                udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                // Reuse is set before binding to localIp:port. This lets the sender at 329 bind
-                // the same address and port while this listener is open.
-                udp.Client.Bind(new IPEndPoint(IPAddress.Parse(localIp), port));
+                try
+                {
+                    udp.ExclusiveAddressUse = false;
+                    udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                    // Reuse is set before binding to localIp:port. This lets the sender at 329 bind
+                    // the same address and port while this listener is open.
+                    udp.Client.Bind(new IPEndPoint(IPAddress.Parse(localIp), port));
+                }
+                catch (Exception e)
+                {
+                    Debug.Write("Failed to setup socket for broadcast!\n\n" + e);
+                    udp.Close();
+                    return;
+                }
                 udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, DISCO_TIMEOUT_MS);
                 udp.Client.ReceiveTimeout = DISCO_TIMEOUT_MS;
 
@@ -349,7 +361,7 @@ namespace CydeRo.Discovery
                     catch (Exception e)
                     {
                         Debug.WriteLine("\n\nException:" + e.ToString());
-                        return;
+                        break;
                     }
                     start = unixTime();
                     Thread.Sleep(10);
@@ -371,15 +383,16 @@ namespace CydeRo.Discovery
 
                 // Send Discovery Message
                 Debug.WriteLine("Sending: " + DISCO_BROAD_REQUEST); 
-                UdpClient udp = new UdpClient();
-                udp.ExclusiveAddressUse = false;
-                udp.EnableBroadcast = true;
-                udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
-                udp.Client.Bind(new IPEndPoint(IPAddress.Parse(localIp), port));
-                Byte[] request = Encoding.ASCII.GetBytes(DISCO_BROAD_REQUEST);
-                udp.Send(request, request.Length, sendPoint);
-                udp.Close();
+                using (UdpClient udp = new UdpClient())
+                {
+                    udp.ExclusiveAddressUse = false;
+                    udp.EnableBroadcast = true;
+                    udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                    udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
+                    udp.Client.Bind(new IPEndPoint(IPAddress.Parse(localIp), port));
+                    Byte[] request = Encoding.ASCII.GetBytes(DISCO_BROAD_REQUEST);
+                    udp.Send(request, request.Length, sendPoint);
+                }
             }
             catch (Exception e)
             {
@@ -463,7 +476,7 @@ namespace CydeRo.Discovery
 
                 lock (discoIps)
                 {
-                    Debug.WriteLine(String.Format("Discovered IP via Dns: {0}", ipv4.ToString()));
+                    Debug.WriteLine(String.Format("Discovered IP via Dns: {0}", ipv4));
                     if ( null != ipv4 )
                     {
                         discoIps.Add(ipv4);
@@ -514,7 +527,7 @@ namespace CydeRo.Discovery
                 // count and pulse. Every callback path, whether it resolves, fails with
                 // SocketException or fails otherwise, increments the count, so an unresolvable
                 // name still counts toward the total.
-                while (DnsLookupsCompleted < MAX_DNS_LOOKUPS)
+                while (DnsLookupsCompleted < hosts.Count)
                 {
                     Monitor.Wait(discoIps);
                 }
@@ -586,7 +599,7 @@ namespace CydeRo.Discovery
         /// <returns></returns>
         public static long unixTimeMs()
         {
-            return 1000 * unixTime();
+            return 1000L * unixTime();
         }
 
         /// <summary>
@@ -630,8 +643,11 @@ namespace CydeRo.Discovery
                 string location = response.Substring(st);
                 string[] locsplit = location.Split(new[] { '/' });
 
-                // Got IP
-                parsedIP = locsplit[2];
+                // Got IP, without a port
+                if (locsplit.Length > 2)
+                {
+                    parsedIP = locsplit[2].Split(new[] { ':' })[0];
+                }
             }
 
             return parsedIP;

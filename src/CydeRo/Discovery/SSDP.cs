@@ -133,6 +133,8 @@ namespace CydeRo.Discovery
             // Keeps successive searches on fresh ports inside the range; for example, 57399
             // becomes 57400, which wraps to 57301.
             if (UdpPort > PORT_HIGH) UdpPort = PORT_LOW;
+            // Each search binds the port chosen here, even if another call moves UdpPort on first.
+            int searchPort = UdpPort;
 
             // Kick discovery thread off to background (results pushed via callback)
             ThreadPool.QueueUserWorkItem(new WaitCallback((tCB) =>
@@ -144,7 +146,7 @@ namespace CydeRo.Discovery
                 try
                 {
                     // Multicast on select discovery port
-                    discover = new UdpClient(UdpPort);
+                    discover = new UdpClient(searchPort);
                     discover.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 7); // Rolls off multicast after 7 hops / we want local network only
                     // The receive timeout only matters if Receive blocks; the loop below avoids
                     // that by checking Available first.
@@ -169,7 +171,7 @@ namespace CydeRo.Discovery
 
                 // Receive responses
                 IPEndPoint RemoteIPEndPoint = new IPEndPoint(IPAddress.Any, port);
-                Debug.WriteLine("Listening on " + localIP + ":" + UdpPort);
+                Debug.WriteLine("Listening on " + localIP + ":" + searchPort);
                 int startTime = unixTime();
                 // getEndTime works in whole seconds, giving now plus 2 plus 1. So the window is 2
                 // to 3 s: starting at 100.9 s gives end 103, and the loop stops at 103.0, about
@@ -200,8 +202,8 @@ namespace CydeRo.Discovery
                                 // Parse for valid responses
                                 if (isValidWaioResponse(data))
                                 {
-                                    // The callback gets the host text from LOCATION, which can
-                                    // include a port, rather than the UDP sender address.
+                                    // The callback gets the host from LOCATION, without its port,
+                                    // rather than the UDP sender address.
                                     string host = parseMcastResponse(data);
                                     if (host != null)
                                     {
@@ -219,8 +221,8 @@ namespace CydeRo.Discovery
                     {
                         Debug.WriteLine("\n\nException:" + ex.ToString());
                         // Any exception in the loop, including one thrown by an event handler,
-                        // ends this worker.
-                        return;
+                        // ends this worker once the socket is closed below.
+                        break;
                     }
                     startTime = unixTime();
                     Thread.Sleep(10);
@@ -263,10 +265,11 @@ namespace CydeRo.Discovery
                     discover.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, DISCO_TIMEOUT_MS);
                     discover.Client.ReceiveTimeout = DISCO_TIMEOUT_MS;
 
-                    discover.JoinMulticastGroup(multicastaddress, 4);
                     // Binds all interfaces on the given port (1900 by default), where SSDP
-                    // announcements and searches from other hosts arrive.
+                    // announcements and searches from other hosts arrive. The group is joined
+                    // after Bind, as Windows refuses a join on an unbound socket.
                     discover.Client.Bind(new IPEndPoint(IPAddress.Any, port));
+                    discover.JoinMulticastGroup(multicastaddress, 4);
                 }
                 catch (Exception ex)
                 {
@@ -318,7 +321,7 @@ namespace CydeRo.Discovery
                     catch (Exception ex)
                     {
                         Debug.WriteLine("\n\nException:" + ex.ToString());
-                        return;
+                        break;
                     }
                     startTime = unixTime();
                     Thread.Sleep(10);
@@ -347,9 +350,18 @@ namespace CydeRo.Discovery
                 // Listener bound to the local IPv4 address and the broadcast port. ReuseAddress
                 // comes before Bind so the sender socket below can bind the same address and port.
                 UdpClient discover = new UdpClient();
-                discover.ExclusiveAddressUse = false;
-                discover.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                discover.Client.Bind(new IPEndPoint(IPAddress.Parse(localIP), port));
+                try
+                {
+                    discover.ExclusiveAddressUse = false;
+                    discover.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                    discover.Client.Bind(new IPEndPoint(IPAddress.Parse(localIP), port));
+                }
+                catch (Exception ex)
+                {
+                    Debug.Write("Failed to setup socket for broadcast!\n\n" + ex);
+                    discover.Close();
+                    return;
+                }
                 discover.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, DISCO_TIMEOUT_MS);
                 discover.Client.ReceiveTimeout = DISCO_TIMEOUT_MS;
 
@@ -391,7 +403,7 @@ namespace CydeRo.Discovery
                     catch (Exception ex)
                     {
                         Debug.WriteLine("\n\nException:" + ex.ToString());
-                        return;
+                        break;
                     }
                     startTime = unixTime();
                     Thread.Sleep(10);
@@ -411,18 +423,19 @@ namespace CydeRo.Discovery
                 IPEndPoint ep = new IPEndPoint(IPAddress.Broadcast, port);
                 Debug.WriteLine("Sending: " + DISCO_BROAD_REQUEST);
 
-                UdpClient discover = new UdpClient();
-                discover.ExclusiveAddressUse = false;
-                discover.EnableBroadcast = true;
-                discover.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                discover.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
-                // Binding the sender to the same local address and port makes replies addressed to
-                // the request's source arrive at the listener.
-                discover.Client.Bind(new IPEndPoint(IPAddress.Parse(localIP), port));
+                using (UdpClient discover = new UdpClient())
+                {
+                    discover.ExclusiveAddressUse = false;
+                    discover.EnableBroadcast = true;
+                    discover.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                    discover.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
+                    // Binding the sender to the same local address and port makes replies addressed to
+                    // the request's source arrive at the listener.
+                    discover.Client.Bind(new IPEndPoint(IPAddress.Parse(localIP), port));
 
-                Byte[] sendData = Encoding.ASCII.GetBytes(DISCO_BROAD_REQUEST);
-                discover.Send(sendData, sendData.Length, ep);
-                discover.Close();
+                    Byte[] sendData = Encoding.ASCII.GetBytes(DISCO_BROAD_REQUEST);
+                    discover.Send(sendData, sendData.Length, ep);
+                }
 
             }
             catch (Exception ex)
@@ -487,8 +500,8 @@ namespace CydeRo.Discovery
 
         /// <summary>
         /// Starts one asynchronous lookup per name, all sharing the result list as both state and
-        /// lock object. It then waits on that list until DnsLookupsCompleted reaches
-        /// MAX_DNS_LOOKUPS. Callers must reset the counter first, as DiscoverHostsDns does.
+        /// lock object. It then waits on that list until DnsLookupsCompleted reaches the number of
+        /// names. Callers must reset the counter first, as DiscoverHostsDns does.
         /// </summary>
         public List<IPAddress> MultiHostDnsLookup(List<string> hosts)
         {
@@ -503,7 +516,7 @@ namespace CydeRo.Discovery
                 // Monitor.Wait releases the lock while waiting and takes it back on waking. The
                 // while re-check covers wakeups from callbacks that leave the count below the
                 // limit.
-                while (DnsLookupsCompleted < MAX_DNS_LOOKUPS)
+                while (DnsLookupsCompleted < hosts.Count)
                 {
                     Monitor.Wait(addresses);
                 }
@@ -671,7 +684,10 @@ namespace CydeRo.Discovery
             {
                 string startStr = response.Substring(start);
                 string[] IpStr = startStr.Split(new char[] { '/' });
-                host = IpStr[2];
+                if (IpStr.Length > 2)
+                {
+                    host = IpStr[2].Split(new char[] { ':' })[0];
+                }
             }
             return host;
         }
