@@ -68,6 +68,12 @@ namespace GardeLor
                                 if (null != response) { response.Close(); }
                             }
                         }
+                        else
+                        {
+                            // Another success status, such as 204: no body is read, but the
+                            // connection is freed.
+                            response.Close();
+                        }
                         return raw_cyrevia_json;
                     }
                 );

@@ -55,12 +55,12 @@ namespace GardeLor
         /// </returns>
         public static Task<Dictionary<string, int>> getCyreviaJson(string json)
         {
-            // The parse result is stored in the shared cyreviaData field, and the continuation reads
-            // it back only after the parse has finished.
-            Task tParseAndCapture = Task.Factory.StartNew(() => cyreviaData = parseCyreviaJson(json));
-            return tParseAndCapture.ContinueWith((Task t) =>
+            // The parse result is stored in the shared cyreviaData field, but the continuation returns
+            // its own task's result, so overlapping calls don't read each other's.
+            Task<Dictionary<string, int>> tParseAndCapture = Task.Factory.StartNew(() => cyreviaData = parseCyreviaJson(json));
+            return tParseAndCapture.ContinueWith((Task<Dictionary<string, int>> t) =>
             {
-                return cyreviaData;
+                return t.Result;
             });
         }
 
@@ -143,7 +143,10 @@ namespace GardeLor
                         System.Diagnostics.Debug.WriteLine("Failed to parse base channel: " + exf.Message, "ERROR");
                     }
 
-                    ret = new Dictionary<string, int>(1) { { serialNumber, tmpBaseChannel } };
+                    if (null != serialNumber)
+                    {
+                        ret = new Dictionary<string, int>(1) { { serialNumber, tmpBaseChannel } };
+                    }
                 }
                 catch (Exception e)
                 {
@@ -175,7 +178,10 @@ namespace GardeLor
                     }
 
 
-                    ret = new Dictionary<string, int>(1) { { serialNumber, tmpBaseChannel } };
+                    if (null != serialNumber)
+                    {
+                        ret = new Dictionary<string, int>(1) { { serialNumber, tmpBaseChannel } };
+                    }
                 }
             }
             return ret;

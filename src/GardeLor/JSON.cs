@@ -1,7 +1,7 @@
 /*
  * Reads a base unit's configuration report and returns its serial number mapped to its base
  * channel, plus a "totalUsers" entry when the report parses as JSON. A background task runs the
- * parse and stores the result in a shared static field, and a continuation returns that field.
+ * parse, and a continuation returns that task's own result.
  * Parsing also updates two shared static fields: the audio mode and a list of discovery addresses
  * that grows across calls. If the JSON parse throws, a plain text search for quoted values
  * recovers the serial, channel and mode, and the result then has no user total.
@@ -33,7 +33,8 @@ namespace GardeLor
         private const int MODE_MONO = 1;
 
         /// <summary>
-        /// Filled by the task in getCyreviaJson and read by its continuation.
+        /// The last result parsed by getCyreviaJson. Its continuation returns its own task's
+        /// result, not this field, so overlapping calls don't read each other's.
         /// </summary>
         private static Dictionary<string, int> cyreviaData;
 
@@ -66,15 +67,15 @@ namespace GardeLor
         /// <returns></returns>
         public static Task<Dictionary<string, int>> getCyreviaJson(string json)
         {
-            Task tskCyreviaJson = Task.Factory.StartNew( () =>
+            Task<Dictionary<string, int>> tskCyreviaJson = Task.Factory.StartNew( () =>
             {
-                cyreviaData = parseCyreviaJson(json);
+                return cyreviaData = parseCyreviaJson(json);
             });
             // ContinueWith is given no options, so the continuation runs after the parsing task
-            // ends and returns whatever the field then holds.
+            // ends and returns that task's result.
             Task<Dictionary<string, int>> tskCyreviaJsonResult = tskCyreviaJson.ContinueWith((s) =>
             {
-                return cyreviaData;
+                return s.Result;
             });
             return tskCyreviaJsonResult;
         }
@@ -128,9 +129,12 @@ namespace GardeLor
                                 {
                                     string ip = jsonParsed.config.discoverylist[i];
                                     Debug.WriteLine("Discovery list: ", ip);
-                                    if (!extDnsIps.Contains(ip))
+                                    lock (extDnsIps)
                                     {
-                                        extDnsIps.Add(ip);
+                                        if (!extDnsIps.Contains(ip))
+                                        {
+                                            extDnsIps.Add(ip);
+                                        }
                                     }
                                 }
                             }
@@ -161,9 +165,12 @@ namespace GardeLor
                     }
 
                     // Unlike the JSON path, this result has no "totalUsers" entry, and the
-                    // discovery list is left unchanged.
-                    result = new Dictionary<string, int>(1);
-                    result.Add(sn, bcInt);
+                    // discovery list is left unchanged. Without a serial it stays null.
+                    if (sn != null)
+                    {
+                        result = new Dictionary<string, int>(1);
+                        result.Add(sn, bcInt);
+                    }
                 }
                 catch (Exception eOther)
                 {
@@ -188,8 +195,11 @@ namespace GardeLor
                         Debug.WriteLine("Failed to parse base channel: " + eBc.Message, "ERROR");
                     }
 
-                    result = new Dictionary<string, int>(1);
-                    result.Add(sn, bcInt);
+                    if (sn != null)
+                    {
+                        result = new Dictionary<string, int>(1);
+                        result.Add(sn, bcInt);
+                    }
                 }
             }
 

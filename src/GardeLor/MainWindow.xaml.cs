@@ -197,9 +197,9 @@ namespace GardeLor
             Dispatcher.Invoke(new Action(() => {
                 // Because discoMethod was already advanced by discover(), a reply to the last
                 // method sent (DISCO_ALT_MCAST) arrives with discoMethod at DISCO_ALT_BROAD and
-                // counts as alternative. A reply to DISCO_BROAD arrives with discoMethod at
-                // DISCO_DNS_SEARCH and does not.
-                bool isAltDiscovery =  (discoMethod >= DISCO_ALT_SSDP);
+                // counts as alternative. A reply to DISCO_DNS_NOSEARCH arrives with discoMethod at
+                // DISCO_ALT_SSDP and does not.
+                bool isAltDiscovery =  (discoMethod > DISCO_ALT_SSDP);
 
                 CyreviaEntry entry = new CyreviaEntry() { IPAddress = IpAddress, AlternativeDisco = isAltDiscovery, DiscoveryFlags = discoveryFlag };
 
@@ -276,19 +276,19 @@ namespace GardeLor
             }));
         }
 
-        private void requestCyreviaJson(CyreviaEntry entry, string requestUri = "/description.json")
+        private async void requestCyreviaJson(CyreviaEntry entry, string requestUri = "/description.json")
         {
             string ip_address = entry.IPAddress;
-            // The request blocks on .Result inside the UI dispatcher callback for up to 4000 ms
+            // The request is awaited, so the window stays live for the up to 4000 ms it may take
             // per new board. The requestUri parameter is not passed here; the path is fixed.
             Task<string> response = HTTP.requestCyreviaJson(ip_address, "/description.json", 4000);
             try
             {
-                if (null != response.Result)
+                if (null != await response)
                 {
                     string json = response.Result;
                     Task<Dictionary<string, int>> parsed = JSON.getCyreviaJson(json);
-                    if (null != parsed.Result)
+                    if (null != await parsed)
                     {
                         Dictionary<string, int> map = parsed.Result;
 
@@ -301,6 +301,13 @@ namespace GardeLor
                             Debug.WriteLine(String.Format("Found serial {0} for host {1}", serial, ip_address));
                             entry.SerialNumber = serial;
                             entry.BaseChannel = baseChan;
+                            if (items.Contains(entry))
+                            {
+                                // Seen again while this request ran, and already added by that
+                                // sighting's request: this one counts as a repeat.
+                                ssdp_ReceivedNotifyEvent(ip_address, entry.DiscoveryFlags, null);
+                                return;
+                            }
                             Debug.WriteLine(String.Format("Adding entry: {0}", entry));
                             // An entry is listed only after its description parses. Boards whose
                             // request fails or returns no data are never shown, and they are

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace GardeLor.Tests
@@ -48,7 +50,24 @@ namespace GardeLor.Tests
         [Fact]
         public void ReportWithoutSerialGivesNull()
         {
+            // A unit seen before must not lend its serial to a later reply.
+            JSON.getCyreviaJson("{\"config\": {\"waioSerialNumber\": \"WAIO0006\", \"waioBaseChannel\": \"1\", \"waioUsers\": {}}}").Wait();
+            // No JSON and no serial: the text search finds none.
+            Assert.Null(JSON.getCyreviaJson("Service Unavailable").Result);
             Assert.Null(JSON.getCyreviaJson("{\"config\": {\"waioBaseChannel\": \"1\"}}").Result);
+        }
+
+        [Fact]
+        public void OverlappingReportsKeepTheirOwnSerials()
+        {
+            // On one thread both parses run before either result is read back.
+            TaskScheduler oneThread = new ConcurrentExclusiveSchedulerPair().ExclusiveScheduler;
+            Task<Dictionary<string, int>>[] parses = Task.Factory.StartNew(() => new[] { "WAIO0007", "WAIO0008" }.Select(sn => JSON.getCyreviaJson(
+                "{\"config\": {\"waioSerialNumber\": \"" + sn + "\", \"waioBaseChannel\": \"1\", \"waioUsers\": {}}}")).ToArray(),
+                CancellationToken.None, TaskCreationOptions.None, oneThread).Result;
+
+            Assert.Equal("WAIO0007", parses[0].Result.Keys.First());
+            Assert.Equal("WAIO0008", parses[1].Result.Keys.First());
         }
 
         [Fact]
