@@ -12,6 +12,7 @@ using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
 
 using System.Timers;
+using CydeRo.Discovery;
 
 namespace GardeLor
 {
@@ -41,7 +42,7 @@ namespace GardeLor
 
         private ObservableCollection<CyreviaEntry> items = new ObservableCollection<CyreviaEntry>();
 
-        private int discoMethod = 0;
+        private int discoMethod = DISCO_SSDP;
         private int discoRepeatCount = DISCO_REPEAT_MAX;
 
         public bool HasApbs
@@ -118,17 +119,17 @@ namespace GardeLor
             {
                 case DISCO_SSDP:
                     Debug.WriteLine("DiscoverHosts");
-                    ssdp.DiscoverHosts(1900);
+                    ssdp.DiscoverHosts(SSDP.DISCO_SSDP_PORT);
                     break;
 
                 case DISCO_MCAST:
                     Debug.WriteLine("DiscoverHostsMulticastReceive");
-                    ssdp.DiscoverHostsMulticastReceive(1900);
+                    ssdp.DiscoverHostsMulticastReceive(SSDP.DISCO_SSDP_PORT);
                     break;
 
                 case DISCO_BROAD:
                     Debug.WriteLine("DiscoverBroadcast");
-                    ssdp.DiscoverHostsBroadcast(30981);
+                    ssdp.DiscoverHostsBroadcast(SSDP.DISCO_BROAD_PORT);
                     break;
 
                 case DISCO_DNS_SEARCH:
@@ -143,17 +144,17 @@ namespace GardeLor
 
                 case DISCO_ALT_SSDP:
                     Debug.WriteLine("DiscoverHostsAlt");
-                    ssdp.DiscoverHosts(1901);
+                    ssdp.DiscoverHosts(SSDP.DISCO_SSDP_PORT_ALT);
                     break;
 
                 case DISCO_ALT_MCAST:
                     Debug.WriteLine("DiscoverHostsMulticastReceiveAlt");
-                    ssdp.DiscoverHostsMulticastReceive(1901);
+                    ssdp.DiscoverHostsMulticastReceive(SSDP.DISCO_SSDP_PORT_ALT);
                     break;
 
                 case DISCO_ALT_BROAD:
                     Debug.WriteLine("DiscoverBroadcastAlt");
-                    ssdp.DiscoverHostsBroadcast(30982);
+                    ssdp.DiscoverHostsBroadcast(SSDP.DISCO_BROAD_PORT_ALT);
                     break;
 
                 default:
@@ -276,12 +277,12 @@ namespace GardeLor
             }));
         }
 
-        private async void requestCyreviaJson(CyreviaEntry entry, string requestUri = "/description.json")
+        private async void requestCyreviaJson(CyreviaEntry entry, string requestUri = HTTP.REQUEST_URI)
         {
             string ip_address = entry.IPAddress;
             // The request is awaited, so the window stays live for the up to 4000 ms it may take
             // per new board. The requestUri parameter is not passed here; the path is fixed.
-            Task<string> response = HTTP.requestCyreviaJson(ip_address, "/description.json", 4000);
+            Task<string> response = HTTP.requestCyreviaJson(ip_address, HTTP.REQUEST_URI, HTTP.REQUEST_TIMEOUT_MS);
             try
             {
                 if (null != await response)
