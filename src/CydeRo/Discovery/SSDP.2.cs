@@ -419,7 +419,7 @@ namespace CydeRo.Discovery
             {
                 // This yields numbered names, for example "cydero-1" up to "cydero-4" when
                 // MAX_DNS_LOOKUPS is 4.
-                string host = String.Format("{0}-{1:d}", DISCO_DNS_PREFIX, i.ToString());
+                string host = String.Format("{0}-{1:d}", DISCO_DNS_PREFIX, i);
                 if (includeSearchDomain)
                 {
                     // The suffix is cached after the first non-empty one is found. Null means no
@@ -641,12 +641,12 @@ namespace CydeRo.Discovery
             if (st >= 0)
             {
                 string location = response.Substring(st);
-                string[] locsplit = location.Split(new[] { '/' });
+                string[] locationParts = location.Split(new[] { '/' });
 
                 // Got IP, without a port
-                if (locsplit.Length > 2)
+                if (locationParts.Length > 2)
                 {
-                    parsedIP = locsplit[2].Split(new[] { ':' })[0];
+                    parsedIP = locationParts[2].Split(new[] { ':' })[0];
                 }
             }
 

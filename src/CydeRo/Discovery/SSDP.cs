@@ -31,7 +31,7 @@ namespace CydeRo.Discovery
 
         // Flag description for Service Discovery callback
         public const int DISCO_MCAST = 0x01;        // Discovered via Multicast
-        public const int DISCO_MSEARCH = 0x02;      // Discovered via Multisast M-Search
+        public const int DISCO_MSEARCH = 0x02;      // Discovered via Multicast M-Search
         public const int DISCO_BCAST = 0x04;       // Discovered via Broadcast
         public const int DISCO_DNSSRC = 0x08;      // Discovered via Search Domain DNS
         public const int DISCO_DNSNAME = 0x10;     // Discovered via Default Name DNS
@@ -39,7 +39,7 @@ namespace CydeRo.Discovery
 
         // M-SEARCH Sent via SSDP
         public const int DISCO_SSDP_PORT = 1900;    // UPnP Service Port
-        public const int DISCO_SSDP_PORT_ALT = 1901;    // UPnP Service Port
+        public const int DISCO_SSDP_PORT_ALT = 1901;    // Alternative UPnP Service Port
         public const string DISCO_SSDP_IP = "239.255.255.250"; // UPnP Service IP
         /// <summary>
         /// ST: ssdp:all asks every SSDP service to answer, and MX gives responders a maximum reply
@@ -50,7 +50,7 @@ namespace CydeRo.Discovery
 
         // Broadcast discover message to WipCore
         public const int DISCO_BROAD_PORT = 30981;  // Port to send broadcast discover messages
-        public const int DISCO_BROAD_PORT_ALT = 30982;  // Port to send broadcast discover messages
+        public const int DISCO_BROAD_PORT_ALT = 30982;  // Alternative port to send broadcast discover messages
         public const string DISCO_BROAD_REQUEST = "WAIO DISCOVERY\0";  // Discover WAIO to announce itself on the LAN
 
         /// <summary>
@@ -85,7 +85,7 @@ namespace CydeRo.Discovery
         private string DnsSuffix { get; set; }
 
 
-        // Parameters: IP address, Flag (0x01 Multicast, 0x02 Broadcast, 0x04 Dns) and Message
+        // Parameters: IP address, Flag (one of the DISCO_* flags above) and Message
         public delegate void ReceivedNotify(string IpAddress, int discoveryFlag, string message);
         /// <summary>
         /// Raised on thread-pool threads and invoked without a null check, so attach a handler
@@ -462,7 +462,7 @@ namespace CydeRo.Discovery
             {
                 // Builds names like cydero-3, then cydero-3.<suffix> when a search suffix is
                 // known. The bare prefix entry added above never gets a suffix.
-                string iNum = String.Format("{0}-{1:d}", DISCO_DNS_PREFIX, i.ToString());
+                string host = String.Format("{0}-{1:d}", DISCO_DNS_PREFIX, i);
                 if (includeSearchDomain)
                 {
                     // The suffix is cached in DnsSuffix, so once one has been found later
@@ -470,12 +470,12 @@ namespace CydeRo.Discovery
                     string domain = GetDnsSearchSuffix();
                     if (domain != null)
                     {
-                        iNum += "." + domain;
+                        host += "." + domain;
                     }
                 }
 
-                Debug.WriteLine(String.Format("\nLooking Up: {0}", iNum));
-                hosts.Add(iNum);
+                Debug.WriteLine(String.Format("\nLooking Up: {0}", host));
+                hosts.Add(host);
             }
 
             // Kick discovery thread off to background (results pushed via callback)
@@ -591,7 +591,7 @@ namespace CydeRo.Discovery
         public static long unixTimeMs()
         {
             // Built from whole seconds, so the result is always a multiple of 1000.
-            return (((long)1000) * unixTime());
+            return 1000L * unixTime();
         }
 
         /// <summary>
@@ -683,10 +683,10 @@ namespace CydeRo.Discovery
             if (start >= 0)
             {
                 string startStr = response.Substring(start);
-                string[] IpStr = startStr.Split(new char[] { '/' });
-                if (IpStr.Length > 2)
+                string[] locationParts = startStr.Split(new char[] { '/' });
+                if (locationParts.Length > 2)
                 {
-                    host = IpStr[2].Split(new char[] { ':' })[0];
+                    host = locationParts[2].Split(new char[] { ':' })[0];
                 }
             }
             return host;
