@@ -46,14 +46,12 @@ namespace GardeLor
                         // status, t.Result rethrows as an AggregateException. The returned task
                         // then faults instead of yielding null.
                         HttpWebResponse response = t.Result as HttpWebResponse;
-                        bool responseOK = response.StatusCode == HttpStatusCode.OK;
-                        if (responseOK)
+                        if (response.StatusCode == HttpStatusCode.OK)
                         {
                             StreamReader stream = null;
                             try
                             {
-                                Stream responseStream = response.GetResponseStream();
-                                stream = new StreamReader(responseStream);
+                                stream = new StreamReader(response.GetResponseStream());
                                 raw_cyrevia_json = stream.ReadToEnd();
                             }
                             catch (Exception e) {

@@ -17,8 +17,6 @@ namespace GardeLor
         private const int MODE_STEREO = 2;
         private const int MODE_MONO = 1;
 
-        private static Dictionary<string, int> cyreviaData = null;
-
         /// <summary>
         /// Parses a raw JSON string and return the object hierarchy parsed.
         /// If the JSON is invalid, the failure is logged.
@@ -55,9 +53,9 @@ namespace GardeLor
         /// </returns>
         public static Task<Dictionary<string, int>> getCyreviaJson(string json)
         {
-            // The parse result is stored in the shared cyreviaData field, but the continuation returns
-            // its own task's result, so overlapping calls don't read each other's.
-            Task<Dictionary<string, int>> tParseAndCapture = Task.Factory.StartNew(() => cyreviaData = parseCyreviaJson(json));
+            // The continuation returns its own task's result, so overlapping calls don't read each
+            // other's.
+            Task<Dictionary<string, int>> tParseAndCapture = Task.Factory.StartNew(() => parseCyreviaJson(json));
             return tParseAndCapture.ContinueWith((Task<Dictionary<string, int>> t) =>
             {
                 return t.Result;

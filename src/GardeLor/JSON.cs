@@ -33,12 +33,6 @@ namespace GardeLor
         private const int MODE_MONO = 1;
 
         /// <summary>
-        /// The last result parsed by getCyreviaJson. Its continuation returns its own task's
-        /// result, not this field, so overlapping calls don't read each other's.
-        /// </summary>
-        private static Dictionary<string, int> cyreviaData;
-
-        /// <summary>
         /// Parse any JSON string into an object
         /// </summary>
         /// <param name="json"></param>
@@ -69,7 +63,7 @@ namespace GardeLor
         {
             Task<Dictionary<string, int>> tskCyreviaJson = Task.Factory.StartNew( () =>
             {
-                return cyreviaData = parseCyreviaJson(json);
+                return parseCyreviaJson(json);
             });
             // ContinueWith is given no options, so the continuation runs after the parsing task
             // ends and returns that task's result.
@@ -148,7 +142,7 @@ namespace GardeLor
                     string sn = FindKeyInJson("\"waioSerialNumber\": \"", json);
                     string bc = FindKeyInJson("\"waioBaseChannel\": \"", json);
                     string mode = FindKeyInJson("\"waioMode\": \"", json);
-                    JSON.AudioMode = (mode != null && "mono" == mode) ? MODE_MONO : MODE_STEREO;
+                    AudioMode = (mode != null && "mono" == mode) ? MODE_MONO : MODE_STEREO;
                     int bcInt = -1;
                     try
                     {
@@ -181,7 +175,7 @@ namespace GardeLor
                     string sn = FindKeyInJson("\"waioSerialNumber\": \"", json);
                     string bc = FindKeyInJson("\"waioBaseChannel\": \"", json);
                     string mode = FindKeyInJson("\"waioMode\": \"", json);
-                    JSON.AudioMode = (mode != null && "mono" == mode) ? MODE_MONO : MODE_STEREO;
+                    AudioMode = (mode != null && "mono" == mode) ? MODE_MONO : MODE_STEREO;
                     int bcInt = -1;
                     try
                     {

@@ -335,8 +335,8 @@ namespace GardeLor
         {
             if (null != ipAddress)
             {
-                string Uri = string.Format("http://{0}/", ipAddress);
-                System.Diagnostics.Process.Start(Uri);
+                string url = string.Format("http://{0}/", ipAddress);
+                System.Diagnostics.Process.Start(url);
             }
         }
 
